@@ -389,7 +389,7 @@ namespace GallaLia.Launcher
 
                 if (Current.Launcher != null && !Program.NoSelfUpdate)
                 {
-                    string me = Process.GetCurrentProcess().MainModule.FileName;
+                    string me = System.Windows.Forms.Application.ExecutablePath;
                     // Compares the running exe with the manifest hash. Any difference, newer or
                     // older, triggers the replacement.
                     if (HashFile(me, delegate { }) != Current.Launcher.Hash)

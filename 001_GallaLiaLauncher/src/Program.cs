@@ -25,7 +25,7 @@ namespace GallaLia.Launcher
         {
             // baseDir is the folder of the running exe, not the working directory, so a shortcut
             // with another start folder still finds launcher.json.
-            var baseDir = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            var baseDir = Path.GetDirectoryName(Application.ExecutablePath);
             string configPath = Path.Combine(baseDir, "launcher.json");
             string dirOverride = null;
 
@@ -122,7 +122,7 @@ namespace GallaLia.Launcher
         {
             try { System.Diagnostics.Process.GetProcessById(pid).WaitForExit(15000); }
             catch (ArgumentException) { }
-            string src = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string src = Application.ExecutablePath;
             // Eine exe die vom eigenen Prozess ausgeführt wird lässt sich verschieben, aber nicht
             // überschreiben: erst auf die .old-Seite ziehen, dann die neue an die Stelle legen.
             for (int attempt = 0; attempt < 20; attempt++)

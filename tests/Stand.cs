@@ -61,10 +61,12 @@ namespace GallaLia.Launcher.Tests
             return Path.Combine(Root, "stubs", "update_server.py") + " " + command + " --port " + Port;
         }
 
-        /// <summary>Runs the built launcher and gives its exit code.</summary>
-        public static int Launcher(string args)
+        /// <summary>Runs the built launcher, or a copy of it, with stubs/ first on PATH, and gives its exit code.</summary>
+        public static int Launcher(string args, string exe = null)
         {
-            using (var p = Process.Start(new ProcessStartInfo(Exe, args) { UseShellExecute = false }))
+            var psi = new ProcessStartInfo(exe ?? Exe, args) { UseShellExecute = false };
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + Path.PathSeparator + psi.EnvironmentVariables["PATH"];
+            using (var p = Process.Start(psi))
             {
                 if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("launcher " + args); }
                 return p.ExitCode;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -71,7 +72,7 @@ namespace GallaLia.Launcher
             }
         }
 
-        /// <summary>Runs a on the UI thread; after the window is gone there is nothing to show.</summary>
+        /// <summary>Hands a to the UI thread; once the window is gone there is nothing left to show.</summary>
         private void Ui(MethodInvoker a)
         {
             try { BeginInvoke(a); }
@@ -113,7 +114,7 @@ namespace GallaLia.Launcher
 
         private void LoadNews()
         {
-            System.Collections.Generic.List<NewsItem> news;
+            List<NewsItem> news;
             try { news = Patcher.LoadNews(cfg.NewsUrl); }
             catch (Exception) { return; }   // keine News ist kein Fehler
             Ui(delegate

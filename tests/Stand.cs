@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using GallaLia.Launcher;
 
 namespace GallaLia.Launcher.Tests
 {

@@ -46,7 +46,7 @@ namespace GallaLia.Launcher
             try
             {
                 // TLS 1.3 zusätzlich erlauben, falls das Framework es kennt
-                ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13;
             }
             catch { }
         }
@@ -74,10 +74,8 @@ namespace GallaLia.Launcher
         {
             var list = new List<NewsItem>();
             if (string.IsNullOrEmpty(url)) return list;
-            var j = new JavaScriptSerializer();
-            var arr = j.DeserializeObject(Encoding.UTF8.GetString(Fetch(url)));
-            var items = AsList(arr);
-            foreach (var o in items)
+            var arr = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(Fetch(url)));
+            foreach (var o in AsList(arr))
             {
                 var d = o as Dictionary<string, object>;
                 if (d == null) continue;
@@ -123,13 +121,11 @@ namespace GallaLia.Launcher
             catch (NotImplementedException) { }                         // .NET ≤ 4.6: abstrakte Basisklasse
             catch (MissingMethodException) { }
             // Fallback when RSA.Create cannot verify with these parameters on this runtime.
-            var provider = new RSACryptoServiceProvider();
-            try
+            using (var provider = new RSACryptoServiceProvider())
             {
                 provider.ImportParameters(parms);
                 using (var sha = SHA256.Create()) return provider.VerifyData(data, sha, sig);
             }
-            finally { provider.Dispose(); }
         }
 
         // ---------- Manifest ----------
@@ -294,7 +290,7 @@ namespace GallaLia.Launcher
             {
                 // Tracks everything reported to onBytes in this attempt so a failure can take it
                 // back out exactly.
-                long resumedMade = 0;       // Bytes, die in diesem Versuch an onBytes gemeldet wurden
+                long reported = 0;          // Bytes, die in diesem Versuch an onBytes gemeldet wurden
                 try
                 {
                     long offset = 0;
@@ -327,24 +323,24 @@ namespace GallaLia.Launcher
                                 while ((n = fs.Read(buf, 0, buf.Length)) > 0) sha.TransformBlock(buf, 0, n, null, 0);
                                 // Bytes already on disk count toward progress and the length
                                 // check.
-                                resumedMade += offset; onBytes(offset);
+                                reported += offset; onBytes(offset);
                             }
                             else { fs.SetLength(0); offset = 0; }
                             while ((n = net.Read(buf, 0, buf.Length)) > 0)
                             {
                                 fs.Write(buf, 0, n);
                                 sha.TransformBlock(buf, 0, n, null, 0);
-                                resumedMade += n;
+                                reported += n;
                                 onBytes(n);
                             }
                         }
                         sha.TransformFinalBlock(buf, 0, 0);
                         // A short stream throws so the next attempt resumes the .part instead of
                         // deleting it.
-                        if (resumedMade < f.Size) throw new IOException("Verbindung abgebrochen nach " + (resumedMade >> 20) + " MB");
+                        if (reported < f.Size) throw new IOException("Verbindung abgebrochen nach " + (reported >> 20) + " MB");
                         // A wrong hash or size discards the .part, since resuming from bad bytes
                         // would fail again.
-                        if (Hex(sha.Hash) != f.Hash || resumedMade != f.Size)
+                        if (Hex(sha.Hash) != f.Hash || reported != f.Size)
                         {
                             File.Delete(part);
                             throw new Exception("Prüfsumme falsch: " + f.Path);
@@ -359,7 +355,7 @@ namespace GallaLia.Launcher
                 catch (Exception ex)
                 {
                     last = ex;
-                    onBytes(-resumedMade);  // aus der Anzeige ziehen; die .part bleibt liegen und wird beim nächsten Versuch fortgesetzt
+                    onBytes(-reported);  // aus der Anzeige ziehen; die .part bleibt liegen und wird beim nächsten Versuch fortgesetzt
                     if (attempt < Attempts)
                     {
                         Status("Verbindung unterbrochen, neuer Versuch " + attempt + "/" + (Attempts - 1) + ": " + Path.GetFileName(f.Path));
